@@ -1,0 +1,48 @@
+namespace TelleRo.AmazonExtensions.Sqs
+{
+    using Amazon.SQS.Model;
+    using System;
+
+    /// <summary>
+    /// Defines the <see cref="MessageExtensions" />
+    /// </summary>
+    internal static class MessageExtensions
+    {
+        /// <summary>
+        /// The FindAttributeStringValue
+        /// </summary>
+        /// <param name="message">The message<see cref="Message"/></param>
+        /// <param name="name">The name<see cref="string"/></param>
+        /// <returns>The <see cref="string"/></returns>
+        public static string FindAttributeStringValue(this Message message, string name)
+        {
+            if (message.MessageAttributes.TryGetValue(name, out MessageAttributeValue val))
+            {
+                return val.StringValue;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The ToOperationInfo
+        /// </summary>
+        /// <param name="message">The message<see cref="Message"/></param>
+        /// <returns>The <see cref="OperationInfo"/></returns>
+        public static OperationInfo ToOperationInfo(this Message message)
+        {
+            var info = new OperationInfo
+            {
+                Id = Guid.NewGuid(),
+                Version = message.FindAttributeStringValue("version"),
+                TransactionId = message.FindAttributeStringValue("transactionId") ?? Guid.NewGuid().ToString(),
+                Type = message.FindAttributeStringValue("type"),
+                ReplyTo = message.FindAttributeStringValue("replyTo"),
+                ReplyType = message.FindAttributeStringValue("replyType"),
+                Body = string.IsNullOrEmpty(message.Body) ? null : message.Body,
+                ReceiptHandle = message.ReceiptHandle
+            };
+
+            return info;
+        }
+    }
+}
