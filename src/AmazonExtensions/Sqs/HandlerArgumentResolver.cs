@@ -68,7 +68,7 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <returns>The <see cref="Type"/></returns>
         public Type Resolve(string name)
         {
-            if (!_arguments.TryGetValue(name, out Type type))
+            if (name == null || !_arguments.TryGetValue(name, out Type type))
             {
                 return null;
             }

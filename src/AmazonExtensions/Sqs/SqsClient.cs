@@ -8,6 +8,7 @@ namespace TelleRo.AmazonExtensions.Sqs
     using Newtonsoft.Json.Serialization;
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
 
@@ -116,7 +117,8 @@ namespace TelleRo.AmazonExtensions.Sqs
                 return await client.ReceiveMessageAsync(new ReceiveMessageRequest
                 {
                     QueueUrl = queueUrl,
-                    MaxNumberOfMessages = count
+                    MaxNumberOfMessages = count,
+                    MessageAttributeNames = new List<string> { "All" }
                 }, token);
             }
             catch (OperationCanceledException)
@@ -170,11 +172,11 @@ namespace TelleRo.AmazonExtensions.Sqs
                     })
                 };
 
-                foreach (KeyValuePair<string, string> attr in attributes)
+                foreach (KeyValuePair<string, string> attr in attributes.Where(x => x.Value != null))
                 {
                     sendMessageRequest.MessageAttributes.Add(attr.Key, new MessageAttributeValue
                     {
-                        DataType = "string",
+                        DataType = "String",
                         StringValue = attr.Value
                     });
                 }

@@ -228,15 +228,17 @@ namespace TelleRo.AmazonExtensions.Sqs
 
             if (reqCtx != null && reqCtx.Parent != null)
             {
-                var itype = (string)reqCtx.Parent["Type"];
-                var replyTo = (string)reqCtx.Parent["ReplyTo"];
-                var replyType = (string)reqCtx.Parent["ReplyType"];
+                var itype = (string)reqCtx.Parent[OperationInfo.TypeAttributeName];
+                var replyTo = (string)reqCtx.Parent[OperationInfo.ReplyToAttributeName];
+                var replyType = (string)reqCtx.Parent[OperationInfo.ReplyTypeAttributeName];
 
                 if (!string.IsNullOrWhiteSpace(replyTo) && !(string.IsNullOrWhiteSpace(itype) && string.IsNullOrWhiteSpace(replyType)))
                 {
                     var ectx = (!string.IsNullOrWhiteSpace(replyType) ? replyType : itype);
                     _logger.LogDebug($"Reply error to {replyTo} operation type '{ectx}' with id '{info.TransactionId}'.");
-                    await client.Send(info.ToError(reqCtx.Parent, error), info.ToAttributes(), info.ReplyTo, token);
+                    var attributes = info.ToAttributes();
+                    attributes[OperationInfo.TypeAttributeName] = ectx;
+                    await client.Send(info.ToError(reqCtx.Parent, error), attributes, replyTo, token);
                     await Delete(client, info, token);
                 }
             }
