@@ -65,17 +65,19 @@ namespace TelleRo.AmazonExtensions.Tests
             return null;
         }
 
-        private async Task<bool> ServiceQueueEmpties()
+        private static async Task<bool> Within(int seconds, Func<Task<bool>> condition)
         {
-            for (var until = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < until; await Task.Delay(100))
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(100))
             {
-                if (await StandIn.Count(_service) == 0)
+                if (await condition())
                 {
                     return true;
                 }
             }
             return false;
         }
+
+        private Task<bool> ServiceQueueEmpties() => Within(5, async () => await StandIn.Count(_service) == 0);
 
         [Fact]
         public async Task ResultIsRepliedWithReplyTypeAndTransaction()
@@ -125,11 +127,7 @@ namespace TelleRo.AmazonExtensions.Tests
             var calls = ShoutHandler.Calls;
             await Send("shout", new { Name = "Ann" }, null, null);
 
-            for (var until = DateTime.UtcNow.AddSeconds(8); ShoutHandler.Calls < calls + 2 && DateTime.UtcNow < until;)
-            {
-                await Task.Delay(100);
-            }
-            Assert.True(ShoutHandler.Calls >= calls + 2);
+            Assert.True(await Within(8, () => Task.FromResult(ShoutHandler.Calls >= calls + 2)));
         }
 
         [Fact]
