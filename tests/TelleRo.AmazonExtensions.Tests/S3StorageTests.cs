@@ -71,6 +71,7 @@ namespace TelleRo.AmazonExtensions.Tests
             var storage = Storage(null, buckets, null);
             Assert.Equal("https://files.example/fallback/a.txt", storage.GetExternalUrl("a.txt"));
             Assert.Equal("https://files.example/images/a.txt", storage.GetExternalUrl("a.txt", "Images"));
+            Assert.Equal("https://files.example/fallback-dev/a.txt", Storage(null, buckets, "-dev").GetExternalUrl("a.txt"));
         }
     }
 }

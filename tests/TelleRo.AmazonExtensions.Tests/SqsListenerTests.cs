@@ -41,13 +41,13 @@ namespace TelleRo.AmazonExtensions.Tests
             _replies.Dispose();
         }
 
-        private Task Send(string type, object data, string replyTo, string replyType, string version = "1", Guid? id = null)
+        private Task Send(string type, object data, string replyTo, string replyType, string version = "1", Guid? id = null, Error error = null)
         {
             var context = new MessageContext { ["caller"] = "test" };
             return _replies.Send(new SqsMessage<MessageBody<object>>
             {
                 Version = version, Type = type, ReplyTo = replyTo, ReplyType = replyType, TransactionId = id ?? Guid.NewGuid(),
-                SentTo = _service, Data = new MessageBody<object> { Context = context, Data = data }
+                SentTo = _service, Data = new MessageBody<object> { Context = context, Data = data, Error = error }
             });
         }
 
@@ -139,6 +139,10 @@ namespace TelleRo.AmazonExtensions.Tests
             var error = JsonConvert.DeserializeObject<MessageBody>(reply.Body).Error;
             Assert.Equal((1100, "cannot shout Ann"), (error.Code, error.Message));
             Assert.Equal("relay-result", reply.MessageAttributes["type"].StringValue);
+            Assert.True(await ServiceQueueEmpties());
+
+            // An error reply with no parent to forward it to is dropped, not left to come back.
+            await Send("shouted", null, null, null, error: error);
             Assert.True(await ServiceQueueEmpties());
         }
 

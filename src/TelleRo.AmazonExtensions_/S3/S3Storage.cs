@@ -73,7 +73,7 @@ namespace TelleRo.AmazonExtensions.S3
 
         public string GetExternalUrl(string path, string bucketKey = null)
         {
-            var bucket = bucketKey == null ? _defaultBucket : _buckets[bucketKey];
+            var bucket = bucketKey == null ? DefaultBucket : _buckets[bucketKey];
             return $"{_externalUrl}/{bucket}/{path}";
         }
 

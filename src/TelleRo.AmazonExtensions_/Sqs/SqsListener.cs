@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -19,7 +20,7 @@ namespace TelleRo.AmazonExtensions.Sqs
 
         private ILogger _logger;
         private ISqsClient _client;
-        private readonly Dictionary<Guid, Task> _started = new Dictionary<Guid, Task>();
+        private readonly ConcurrentDictionary<Guid, Task> _started = new ConcurrentDictionary<Guid, Task>();
         private IServiceProvider _services;
         private IHandlerArgumentResolver _resolver;
 
@@ -89,7 +90,7 @@ namespace TelleRo.AmazonExtensions.Sqs
             var type = _resolver.Resolve(info.Type);
             if (type != null)
             {
-                _started.Add(info.Id, Run(client, type, info, token));
+                _started.TryAdd(info.Id, Run(client, type, info, token));
                 return true;
             }
 
@@ -146,7 +147,7 @@ namespace TelleRo.AmazonExtensions.Sqs
             }
             finally
             {
-                _started.Remove(info.Id);
+                _started.TryRemove(info.Id, out _);
             }
         }
 
@@ -239,9 +240,10 @@ namespace TelleRo.AmazonExtensions.Sqs
                     var attributes = info.ToAttributes();
                     attributes[OperationInfo.TypeAttributeName] = ectx;
                     await client.Send(info.ToError(reqCtx.Parent, error), attributes, replyTo, token);
-                    await Delete(client, info, token);
                 }
             }
+
+            await Delete(client, info, token);
         }
 
         private async Task Delete(ISqsClient client, OperationInfo info, CancellationToken token)
