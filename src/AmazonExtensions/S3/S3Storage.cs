@@ -39,36 +39,36 @@ namespace TelleRo.AmazonExtensions.S3
                 throw new ArgumentNullException("Invalid S3 configuration.");
             }
 
-            var storage = options.Value;
-            if (string.IsNullOrWhiteSpace(storage.ServiceUrl))
+            var config = options.Value;
+            if (string.IsNullOrWhiteSpace(config.ServiceUrl))
             {
                 throw new ArgumentException("Invalid S3 address.");
             }
 
-            if (string.IsNullOrWhiteSpace(storage.AccessKey))
+            if (string.IsNullOrWhiteSpace(config.AccessKey))
             {
                 throw new ArgumentException("Invalid S3 access key.");
             }
 
-            if (string.IsNullOrWhiteSpace(storage.SecretKey))
+            if (string.IsNullOrWhiteSpace(config.SecretKey))
             {
                 throw new ArgumentException("Invalid S3 secret key.");
             }
 
-            _accessKey = storage.AccessKey;
-            _secretKey = storage.SecretKey;
+            _accessKey = config.AccessKey;
+            _secretKey = config.SecretKey;
 
             Config = new AmazonS3Config
             {
                 RegionEndpoint = RegionEndpoint.USEast1,
-                ServiceURL = storage.ServiceUrl,
+                ServiceURL = config.ServiceUrl,
                 ForcePathStyle = true
             };
 
-            _defaultBucket = string.IsNullOrEmpty(storage.Bucket) && storage.Buckets != null && storage.Buckets.ContainsKey("Default") ? storage.Buckets["Default"] : storage.Bucket;
-            _bucketSuffix = storage.BucketSuffix;
-            _buckets = storage.Buckets;
-            _externalUrl = storage.ExternalUrl;
+            _defaultBucket = string.IsNullOrEmpty(config.Bucket) && config.Buckets != null && config.Buckets.ContainsKey("Default") ? config.Buckets["Default"] : config.Bucket;
+            _bucketSuffix = config.BucketSuffix;
+            _buckets = config.Buckets;
+            _externalUrl = config.ExternalUrl;
         }
 
         public string GetExternalUrl(string path, string bucketKey = null)

@@ -33,32 +33,32 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <returns>The <see cref="IDictionary{string, Type}"/></returns>
         private IDictionary<string, Type> Find(Assembly[] assemblies)
         {
-            var d = new Dictionary<string, Type>();
+            var arguments = new Dictionary<string, Type>();
             foreach (Assembly assembly in assemblies)
             {
-                var t = assembly.GetTypes().Where(x => x.GetInterfaces().Any(y => IsHandlerType(y))).ToArray();
-                foreach (Type type in t)
+                var handlerTypes = assembly.GetTypes().Where(x => x.GetInterfaces().Any(y => IsHandlerType(y))).ToArray();
+                foreach (Type type in handlerTypes)
                 {
-                    Type[] f = type.GetInterfaces().Where(x => IsHandlerType(x)).ToArray();
-                    foreach (Type i in f)
+                    Type[] handlerInterfaces = type.GetInterfaces().Where(x => IsHandlerType(x)).ToArray();
+                    foreach (Type handlerInterface in handlerInterfaces)
                     {
-                        MethodInfo m = type.GetInterfaceMap(i).TargetMethods.First();
-                        SqsMessageAttribute n = m.GetCustomAttributes(false).OfType<SqsMessageAttribute>().FirstOrDefault();
-                        if (n != null)
+                        MethodInfo handle = type.GetInterfaceMap(handlerInterface).TargetMethods.First();
+                        SqsMessageAttribute message = handle.GetCustomAttributes(false).OfType<SqsMessageAttribute>().FirstOrDefault();
+                        if (message != null)
                         {
-                            ParameterInfo[] p = m.GetParameters();
-                            if (d.ContainsKey(n.Name))
+                            ParameterInfo[] parameters = handle.GetParameters();
+                            if (arguments.ContainsKey(message.Name))
                             {
-                                throw new InvalidOperationException($"Sqs message name is used more than once (Name='{n.Name}').");
+                                throw new InvalidOperationException($"Sqs message name is used more than once (Name='{message.Name}').");
                             }
-                            d.Add(n.Name, p.First().ParameterType);
+                            arguments.Add(message.Name, parameters.First().ParameterType);
                         }
                     }
                 }
 
             }
 
-            return d;
+            return arguments;
         }
 
         /// <summary>
@@ -78,11 +78,11 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <summary>
         /// The IsHandlerType
         /// </summary>
-        /// <param name="t">The t<see cref="Type"/></param>
+        /// <param name="type">The type<see cref="Type"/></param>
         /// <returns>The <see cref="bool"/></returns>
-        internal static bool IsHandlerType(Type t)
+        internal static bool IsHandlerType(Type type)
         {
-            return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IRequestHandler<,>);
+            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IRequestHandler<,>);
         }
     }
 }

@@ -260,9 +260,9 @@ namespace TelleRo.AmazonExtensions.Sqs
             queueName ??= DefaultQueue;
             if (!_queueUrls.ContainsKey(queueName))
             {
-                GetQueueUrlResponse r = await client.GetQueueUrlAsync(queueName, token);
-                _queueUrls[queueName] = r.QueueUrl;
-                return r.QueueUrl;
+                GetQueueUrlResponse response = await client.GetQueueUrlAsync(queueName, token);
+                _queueUrls[queueName] = response.QueueUrl;
+                return response.QueueUrl;
             }
             return _queueUrls[queueName];
         }

@@ -229,16 +229,16 @@ namespace TelleRo.AmazonExtensions.Sqs
 
             if (reqCtx != null && reqCtx.Parent != null)
             {
-                var itype = (string)reqCtx.Parent[OperationInfo.TypeAttributeName];
+                var parentType = (string)reqCtx.Parent[OperationInfo.TypeAttributeName];
                 var replyTo = (string)reqCtx.Parent[OperationInfo.ReplyToAttributeName];
                 var replyType = (string)reqCtx.Parent[OperationInfo.ReplyTypeAttributeName];
 
-                if (!string.IsNullOrWhiteSpace(replyTo) && !(string.IsNullOrWhiteSpace(itype) && string.IsNullOrWhiteSpace(replyType)))
+                if (!string.IsNullOrWhiteSpace(replyTo) && !(string.IsNullOrWhiteSpace(parentType) && string.IsNullOrWhiteSpace(replyType)))
                 {
-                    var ectx = (!string.IsNullOrWhiteSpace(replyType) ? replyType : itype);
-                    _logger.LogDebug($"Reply error to {replyTo} operation type '{ectx}' with id '{info.TransactionId}'.");
+                    var errorType = (!string.IsNullOrWhiteSpace(replyType) ? replyType : parentType);
+                    _logger.LogDebug($"Reply error to {replyTo} operation type '{errorType}' with id '{info.TransactionId}'.");
                     var attributes = info.ToAttributes();
-                    attributes[OperationInfo.TypeAttributeName] = ectx;
+                    attributes[OperationInfo.TypeAttributeName] = errorType;
                     await client.Send(info.ToError(reqCtx.Parent, error), attributes, replyTo, token);
                 }
             }
