@@ -46,12 +46,11 @@ namespace TelleRo.AmazonExtensions.Sqs
                         SqsMessageAttribute message = handle.GetCustomAttributes(false).OfType<SqsMessageAttribute>().FirstOrDefault();
                         if (message != null)
                         {
-                            ParameterInfo[] parameters = handle.GetParameters();
                             if (arguments.ContainsKey(message.Name))
                             {
                                 throw new InvalidOperationException($"Sqs message name is used more than once (Name='{message.Name}').");
                             }
-                            arguments.Add(message.Name, parameters.First().ParameterType);
+                            arguments.Add(message.Name, handle.GetParameters().First().ParameterType);
                         }
                     }
                 }

@@ -30,19 +30,17 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <returns>The <see cref="OperationInfo"/></returns>
         public static OperationInfo ToOperationInfo(this Message message)
         {
-            var info = new OperationInfo
+            return new OperationInfo
             {
                 Id = Guid.NewGuid(),
-                Version = message.FindAttributeStringValue("version"),
-                TransactionId = message.FindAttributeStringValue("transactionId") ?? Guid.NewGuid().ToString(),
-                Type = message.FindAttributeStringValue("type"),
-                ReplyTo = message.FindAttributeStringValue("replyTo"),
-                ReplyType = message.FindAttributeStringValue("replyType"),
+                Version = message.FindAttributeStringValue(OperationInfo.VersionAttributeName),
+                TransactionId = message.FindAttributeStringValue(OperationInfo.TransactionIdAttributeName) ?? Guid.NewGuid().ToString(),
+                Type = message.FindAttributeStringValue(OperationInfo.TypeAttributeName),
+                ReplyTo = message.FindAttributeStringValue(OperationInfo.ReplyToAttributeName),
+                ReplyType = message.FindAttributeStringValue(OperationInfo.ReplyTypeAttributeName),
                 Body = string.IsNullOrEmpty(message.Body) ? null : message.Body,
                 ReceiptHandle = message.ReceiptHandle
             };
-
-            return info;
         }
     }
 }

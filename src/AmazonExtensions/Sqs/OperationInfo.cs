@@ -86,7 +86,7 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <returns>The <see cref="MessageBody{object}"/></returns>
         public MessageBody<object> ToResult(object result)
         {
-            var body = this.Body == null ? null : (MessageBody)JsonConvert.DeserializeObject(this.Body, typeof(MessageBody));
+            var body = this.Body == null ? null : JsonConvert.DeserializeObject<MessageBody>(this.Body);
             return new MessageBody<object>()
             {
                 Context = body?.Context,
@@ -103,7 +103,7 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <returns>The <see cref="MessageBody"/></returns>
         public MessageBody ToError(int code, string message, string details)
         {
-            var body = this.Body == null ? null : (MessageBody)JsonConvert.DeserializeObject(this.Body, typeof(MessageBody));
+            var body = this.Body == null ? null : JsonConvert.DeserializeObject<MessageBody>(this.Body);
             return new MessageBody()
             {
                 Context = body?.Context,

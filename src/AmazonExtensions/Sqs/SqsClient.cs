@@ -91,13 +91,11 @@ namespace TelleRo.AmazonExtensions.Sqs
         /// <returns>The <see cref="AmazonSQSClient"/></returns>
         private AmazonSQSClient Create()
         {
-            var c = new AmazonSQSClient(_accessKey, _secretKey, new AmazonSQSConfig
+            return new AmazonSQSClient(_accessKey, _secretKey, new AmazonSQSConfig
             {
                 ServiceURL = _serviceUrl,
                 AuthenticationRegion = _region
             });
-
-            return c;
         }
 
         /// <summary>

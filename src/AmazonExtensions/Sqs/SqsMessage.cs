@@ -14,27 +14,27 @@ namespace TelleRo.AmazonExtensions.Sqs
 
         public string Version
         {
-            set => Header["version"] = value;
+            set => Header[OperationInfo.VersionAttributeName] = value;
         }
 
         public string Type
         {
-            set => Header["type"] = value;
+            set => Header[OperationInfo.TypeAttributeName] = value;
         }
 
         public Guid? TransactionId
         {
-            set => Header["transactionId"] = value.ToString();
+            set => Header[OperationInfo.TransactionIdAttributeName] = value.ToString();
         }
 
         public string ReplyType
         {
-            set => Header["replyType"] = value;
+            set => Header[OperationInfo.ReplyTypeAttributeName] = value;
         }
 
         public string ReplyTo
         {
-            set => Header["replyTo"] = value;
+            set => Header[OperationInfo.ReplyToAttributeName] = value;
         }
 
         public T Data { get; set; }
